@@ -1,0 +1,2 @@
+// Orchard Core stand-in: root namespace.
+namespace OrchardCore;
