@@ -27,7 +27,7 @@ public sealed class ContentItemsController : ContentStudioApiControllerBase
     private readonly IContentStudioContentCommandService _contentCommandService;
     private readonly IContentStudioContentListService _contentListService;
     private readonly IContentStudioContentItemProjectionService _contentItemProjectionService;
-    private readonly ISession _session;
+    private readonly YesSql.ISession _session;
     private readonly IOptions<DocumentJsonSerializerOptions> _documentJsonOptions;
 
     /// <summary>Initializes a new instance of the <see cref="ContentItemsController"/> class.</summary>
@@ -48,7 +48,7 @@ public sealed class ContentItemsController : ContentStudioApiControllerBase
         IContentStudioContentCommandService contentCommandService,
         IContentStudioContentListService contentListService,
         IContentStudioContentItemProjectionService contentItemProjectionService,
-        ISession session,
+        YesSql.ISession session,
         IOptions<DocumentJsonSerializerOptions> documentJsonOptions)
     {
         _contentDefinitionManager = contentDefinitionManager;

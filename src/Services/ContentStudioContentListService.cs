@@ -32,8 +32,8 @@ internal sealed partial class ContentStudioContentListService(
         ContentStudioContentListQuery query,
         CancellationToken cancellationToken = default)
     {
-        var collection = await _collectionService.GetContextAsync(query.Collection);
-        if (collection == ContentStudioCollectionService.InvalidCollection)
+        var collection = query.ContainerContentItemId is null ? null : await _collectionService.ResolveAsync(user, query.ContainerContentItemId);
+        if (query.ContainerContentItemId is not null && collection is null)
         {
             return new(ContentStudioContentListFailure.InvalidCollection, null);
         }
@@ -42,10 +42,10 @@ internal sealed partial class ContentStudioContentListService(
             .Where(definition => collection != null ? collection.Allows(definition.Name) : definition.IsListable())
             .ToArray();
 
-        var requestedTypes = query.Types.ToHashSet(StringComparer.Ordinal);
+        var requestedTypes = query.ContentTypes.ToHashSet(StringComparer.Ordinal);
         if (requestedTypes.Any(type => allDefinitions.All(definition => !string.Equals(definition.Name, type, StringComparison.Ordinal))))
         {
-            return new(ContentStudioContentListFailure.InvalidType, null);
+            return new(ContentStudioContentListFailure.ContentTypeNotFound, null);
         }
 
         var definitions = allDefinitions
@@ -56,14 +56,14 @@ internal sealed partial class ContentStudioContentListService(
         var visibleTypes = await _contentAuthorizationService.GetViewableTypesAsync(user, definitions);
         if (visibleTypes.All.Count == 0 && visibleTypes.Own.Count == 0)
         {
-            return new(ContentStudioContentListFailure.None, EmptyResult(query));
+            return EmptyResult(query);
         }
 
         var userId = user.FindFirstValue(ClaimTypes.NameIdentifier);
-        var matching = BuildQuery(visibleTypes, userId)
-            .Where(index => index.Latest);
+        await LoadStatusSetsAsync(cancellationToken);
+        var matching = ApplyStatus(BuildQuery(visibleTypes, userId), query.Status, definitions.Any(HasPublishLaterPart));
 
-        matching = ApplyFilters(matching, query, collection?.ContentItemIds ?? []);
+        matching = ApplyFilters(matching, query, await GetSelectedIdsAsync(query, collection));
         var total = await matching.CountAsync(cancellationToken);
         var items = (await ApplySort(matching, query.Sort)
             .Skip((query.Page - 1) * query.PageSize)
@@ -119,9 +119,9 @@ internal sealed partial class ContentStudioContentListService(
     private static IQueryIndex<ContentItemIndex> ApplyFilters(
         IQueryIndex<ContentItemIndex> query,
         ContentStudioContentListQuery request,
-        string[] contentItemIds)
+        string[]? contentItemIds)
     {
-        if (contentItemIds.Length > 0)
+        if (contentItemIds is not null)
         {
             query = query.Where(index => index.ContentItemId.IsIn(contentItemIds));
         }

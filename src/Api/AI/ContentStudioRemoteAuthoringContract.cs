@@ -4,7 +4,7 @@ using Microsoft.OpenApi;
 
 namespace ZenriTra.OrchardCore.ContentStudio.Api.AI;
 
-internal static class ContentStudioRemoteAuthoringContract
+internal static partial class ContentStudioRemoteAuthoringContract
 {
     public const string TypesListSummary = "List eligible root content types. Check canCreate, canUpdate, capabilities.allowCreate, capabilities.allowUpdate, capabilities.allowRemoveBlocks, capabilities.allowSaveDraft, capabilities.allowPublish, capabilities.maxOperations, capabilities.proposalExpiresInMinutes, capabilities.previewExpiresInMinutes, capabilities.proposalStorage, and capabilities.proposalLostOnRestart before proposing work. blockCatalog entries report canFullyPopulate/readOnlyFields; allowPublish is always false.";
     public const string SearchSummary = "Search up to 30 authorized content items by title (query is limited to 200 characters). Inspect a matching item before proposing an update.";
@@ -148,6 +148,8 @@ internal static class ContentStudioRemoteAuthoringContract
 
     public static ContentStudioRemoteChangePreview CreateChangePreview(ContentStudioAiChange change)
     {
+        ArgumentNullException.ThrowIfNull(change);
+
         var (description, descriptionTruncated) = Truncate(change.Description, MaxDescriptionCharacters);
         var (path, pathTruncated) = Truncate(change.Path, MaxPathCharacters);
         var before = CreateValuePreview(change.Before);

@@ -35,7 +35,7 @@ internal sealed class ContentStudioContentMutationService : IContentStudioConten
     private readonly HtmlEncoder _htmlEncoder;
     private readonly IEnumerable<IContentHandler> _contentHandlers;
     private readonly IEnumerable<IContentHandler> _reversedContentHandlers;
-    private readonly ISession _session;
+    private readonly YesSql.ISession _session;
     private readonly ILogger _logger;
 
     public ContentStudioContentMutationService(
@@ -47,7 +47,7 @@ internal sealed class ContentStudioContentMutationService : IContentStudioConten
         IHtmlSanitizerService htmlSanitizerService,
         HtmlEncoder htmlEncoder,
         IEnumerable<IContentHandler> contentHandlers,
-        ISession session,
+        YesSql.ISession session,
         ILogger<ContentStudioContentMutationService> logger)
     {
         _contentDefinitionManager = contentDefinitionManager;

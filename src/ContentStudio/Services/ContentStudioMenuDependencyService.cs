@@ -52,9 +52,9 @@ public sealed class ContentStudioMenuDependencyService : IContentStudioMenuDepen
                 continue;
             }
 
-            var canDelete = (await _authorizationService.AuthorizeAsync(user, global::OrchardCore.Menu.Permissions.ManageMenu, menu)).Succeeded;
+            var canDelete = await _authorizationService.AuthorizeAsync(user, global::OrchardCore.Menu.Permissions.ManageMenu, menu);
             var canReadTarget = canDelete
-                && (await _authorizationService.AuthorizeAsync(user, CommonPermissions.ViewContent, menu)).Succeeded;
+                && await _authorizationService.AuthorizeAsync(user, CommonPermissions.ViewContent, menu);
             dependencies.Add(new ContentMenuDependency(
                 menu.ContentItemId,
                 canReadTarget ? menu.DisplayText : null,

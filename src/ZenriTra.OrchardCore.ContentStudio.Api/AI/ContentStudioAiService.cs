@@ -48,7 +48,7 @@ internal sealed class ContentStudioAiService : IContentStudioAiService
     private readonly IHttpContextAccessor _httpContextAccessor;
     private readonly ContentStudioAiProposalStore _store;
     private readonly ITemplateService _templates;
-    private readonly ISession _session;
+    private readonly YesSql.ISession _session;
     private readonly ILogger<ContentStudioAiService> _logger;
 
     public ContentStudioAiService(
@@ -64,7 +64,7 @@ internal sealed class ContentStudioAiService : IContentStudioAiService
         IHttpContextAccessor httpContextAccessor,
         ContentStudioAiProposalStore store,
         ITemplateService templates,
-        ISession session,
+        YesSql.ISession session,
         ILogger<ContentStudioAiService> logger)
     {
         _configuration = configuration;
@@ -514,7 +514,7 @@ internal sealed class ContentStudioAiService : IContentStudioAiService
                         : StatusCodes.Status409Conflict);
             }
             var response = await _projection.CreateResponseAsync(
-                user, result.ContentItem, includeSchema: null);
+                user, result.ContentItem);
             await _session.SaveChangesAsync();
             stored.Accepted = new(
                 result.ContentItem.ContentItemId,
@@ -1014,7 +1014,7 @@ internal sealed class ContentStudioAiService : IContentStudioAiService
                     ? StatusCodes.Status403Forbidden
                     : StatusCodes.Status409Conflict);
         }
-        var response = await _projection.CreateResponseAsync(user, result.ContentItem, includeSchema: null);
+        var response = await _projection.CreateResponseAsync(user, result.ContentItem);
         await _session.SaveChangesAsync();
         return new(
             result.ContentItem.ContentItemId,
@@ -1033,7 +1033,7 @@ internal sealed class ContentStudioAiService : IContentStudioAiService
     private async Task<string?> ResolveVersionAsync(
         ClaimsPrincipal user, ContentItem authoritative, string? versionTag, JsonObject? editorContent)
     {
-        var projection = await _projection.CreateResponseAsync(user, authoritative, includeSchema: null);
+        var projection = await _projection.CreateResponseAsync(user, authoritative);
         if (versionTag is not null && versionTag != projection.VersionTag)
         {
             throw new ContentStudioAiException(

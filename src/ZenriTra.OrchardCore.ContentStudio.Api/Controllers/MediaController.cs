@@ -103,8 +103,8 @@ public sealed class MediaController : ContentStudioApiControllerBase
             new SafeList<MediaFolder>(recursive
                 ? foldersEntries.OrderBy(entry => entry.Name, StringComparer.OrdinalIgnoreCase)
                     .Select(entry => new MediaFolder(entry.Path, entry.Name))
-                : paginated.Items.Where(entry => entry.IsDirectory).Select(entry => new MediaFolder(entry.Path, entry.Name))),
-            new SafeList<MediaAsset>(paginated.Items.Where(entry => !entry.IsDirectory).Select(MapMedia)),
+                : paginated.Entries.Where(entry => entry.IsDirectory).Select(entry => new MediaFolder(entry.Path, entry.Name))),
+            new SafeList<MediaAsset>(paginated.Entries.Where(entry => !entry.IsDirectory).Select(MapMedia)),
             page,
             pageSize,
             paginated.HasMore,
@@ -153,7 +153,7 @@ public sealed class MediaController : ContentStudioApiControllerBase
                 continue;
             }
             var authorized = await _authorizationService.AuthorizeAsync(
-                User, MediaPermissions.ManageMediaFolder, entry.Path);
+                User, MediaPermissions.ManageMediaFolder, (object)entry.Path);
             if (authorized && (entry.IsDirectory || !imagesOnly ||
                 (_contentTypeProvider.TryGetContentType(entry.Name, out var contentType) &&
                     contentType.StartsWith("image/", StringComparison.OrdinalIgnoreCase))))
@@ -414,7 +414,7 @@ public sealed class MediaController : ContentStudioApiControllerBase
 
     private async Task<bool> CanManageMediaPathAsync(string? path)
         => await _authorizationService.AuthorizeAsync(User, MediaPermissions.ManageMedia) &&
-            await _authorizationService.AuthorizeAsync(User, MediaPermissions.ManageMediaFolder, path);
+            await _authorizationService.AuthorizeAsync(User, MediaPermissions.ManageMediaFolder, (object?)path);
 
     private async Task<string> GetAvailableMediaPathAsync(string? directory, string fileName)
     {

@@ -7,7 +7,6 @@ using System.Text.Json.Settings;
 using System.Threading.Tasks;
 using ZenriTra.OrchardCore.ContentStudio.Api.Models;
 using ZenriTra.OrchardCore.ContentStudio.Core.Models;
-using ZenriTra.OrchardCore.ContentStudio.Core.Services;
 using OrchardCore.ContentManagement;
 using OrchardCore.ContentManagement.Handlers;
 using OrchardCore.ContentManagement.Metadata;
@@ -379,7 +378,7 @@ internal sealed class ContentStudioContentCommandService : IContentStudioContent
             await _homepageService.SetHomepageAsync(contentItemId);
         }
 
-        return new ContentStudioContentCommandResult(contentItem, SetHomepage: setsHomepage ? true : null);
+        return new ContentStudioContentCommandResult(contentItem, IsHomepage: setsHomepage ? true : null);
     }
 
     public Task<ContentStudioContentCommandResult> UnpublishAsync(ClaimsPrincipal user, string contentItemId,
@@ -747,5 +746,5 @@ internal sealed class ContentStudioContentCommandService : IContentStudioContent
         new(null, ContentStudioContentCommandFailure.UnprocessableEntity, title, code, detail);
 
     private static ContentStudioContentCommandResult Validation(ContentValidateResult validationResult) =>
-        new(null, ContentStudioContentCommandFailure.Validation, ValidationResult: validationResult);
+        new(null, ContentStudioContentCommandFailure.Validation, Validation: validationResult);
 }

@@ -336,7 +336,7 @@ public sealed class ContentStudioSettingsService(
         => authorizationService.AuthorizeAsync(
             user,
             SettingsPermissions.ManageGroupSettings,
-            "general");
+            (object)"general");
 
     private async Task<ContentTypeDefinition[]> GetStudioSettingsDefinitionsAsync()
     {

@@ -317,10 +317,10 @@ internal sealed class ContentStudioAuthoringService(
             new ContentStudioContentListQuery(
                 Scope: "ALL",
                 ContentTypes: types,
-                Statuses: [],
-                Filter: null,
-                VersionFilter: "LATEST",
-                ContentKeyword: string.IsNullOrWhiteSpace(query) ? null : query[..Math.Min(query.Length, 200)],
+                ContentItemIds: [],
+                ContainerContentItemId: null,
+                Status: "LATEST",
+                Search: string.IsNullOrWhiteSpace(query) ? null : query[..Math.Min(query.Length, 200)],
                 null,
                 null,
                 "TITLE-ASC",
@@ -435,9 +435,9 @@ internal sealed class ContentStudioAuthoringService(
             Summary: request.Summary,
             ContentItemId: item.ContentItemId,
             ContentType: typeName,
-            VersionTag: versionTag,
-            ExpectedContent: baseContent,
-            PreparedContent: (JsonObject)((JsonObject)item.Content).DeepClone(),
+            BaseVersionTag: versionTag,
+            BaseContent: baseContent,
+            Content: (JsonObject)((JsonObject)item.Content).DeepClone(),
             Changes: changes,
             ExpiresUtc: DateTimeOffset.UtcNow.AddMinutes(15));
         store.AddRemote(new StoredProposal(userId, proposal, operations, isNew, false, schema.DefinitionRevision) { OperationBaseContent = baseContent, FromRemote = true });

@@ -42,7 +42,7 @@ internal sealed class ContentStudioContentGraph : IContentStudioContentGraph
                 "MenuItems",
                 [],
                 [MenuItemStereotype],
-                ReplaceCollection: true);
+                IsMenu: true);
             yield break;
         }
 
@@ -55,7 +55,7 @@ internal sealed class ContentStudioContentGraph : IContentStudioContentGraph
                 "Terms",
                 [definition.Name],
                 [],
-                ReplaceCollection: false);
+                IsMenu: false);
         }
     }
 
@@ -72,7 +72,7 @@ internal sealed class ContentStudioContentGraph : IContentStudioContentGraph
                 "ContentItems",
                 ReadStrings(settings?["ContainedContentTypes"]),
                 ReadStrings(settings?["ContainedStereotypes"]),
-                ReplaceCollection: false);
+                IsMenu: false);
         }
 
         if (string.Equals(typePart.PartDefinition.Name, TaxonomyPartName, StringComparison.Ordinal))
@@ -84,7 +84,7 @@ internal sealed class ContentStudioContentGraph : IContentStudioContentGraph
                 "Terms",
                 string.IsNullOrWhiteSpace(termContentType) ? [] : [termContentType],
                 [],
-                ReplaceCollection: false);
+                IsMenu: false);
         }
 
         if (string.Equals(typePart.PartDefinition.Name, MenuItemsListPartName, StringComparison.Ordinal))
@@ -95,7 +95,7 @@ internal sealed class ContentStudioContentGraph : IContentStudioContentGraph
                 "MenuItems",
                 [],
                 [MenuItemStereotype],
-                ReplaceCollection: true);
+                IsMenu: true);
         }
 
         return null;

@@ -32,7 +32,7 @@ public sealed class ContentPreviewController : ContentStudioApiControllerBase
     private readonly IContentDefinitionManager _contentDefinitionManager;
     private readonly IContentStudioContentMutationService _contentMutationService;
     private readonly IUpdateModelAccessor _updateModelAccessor;
-    private readonly ISession _session;
+    private readonly YesSql.ISession _session;
     private readonly ContentStudioPreviewCache _previewCache;
     private readonly IClock _clock;
     private static readonly JsonMergeSettings UpdateJsonMergeSettings = new()
@@ -48,7 +48,7 @@ public sealed class ContentPreviewController : ContentStudioApiControllerBase
         IContentDefinitionManager contentDefinitionManager,
         IContentStudioContentMutationService contentMutationService,
         IUpdateModelAccessor updateModelAccessor,
-        ISession session,
+        YesSql.ISession session,
         ContentStudioPreviewCache previewCache,
         IClock clock)
     {

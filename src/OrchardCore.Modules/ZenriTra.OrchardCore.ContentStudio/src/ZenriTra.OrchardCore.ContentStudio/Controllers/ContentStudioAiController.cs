@@ -26,7 +26,7 @@ public sealed class ContentStudioAiController : ContentStudioApiControllerBase
     private readonly IAuthorizationService authorization;
     private readonly IContentStudioAiTokenBudget tokenBudget;
     private readonly IShellConfiguration configuration;
-    private readonly ISession session;
+    private readonly YesSql.ISession session;
     private readonly ILogger<ContentStudioAiController> logger;
 
     public ContentStudioAiController(
@@ -35,7 +35,7 @@ public sealed class ContentStudioAiController : ContentStudioApiControllerBase
         IAuthorizationService authorization,
         IContentStudioAiTokenBudget tokenBudget,
         IShellConfiguration configuration,
-        ISession session,
+        YesSql.ISession session,
         ILogger<ContentStudioAiController> logger)
     {
         this.assistant = assistant;
@@ -54,11 +54,11 @@ public sealed class ContentStudioAiController : ContentStudioApiControllerBase
     public async Task<IActionResult> Configuration()
     {
         var options = assistant.Options;
-        var canUse = (await authorization.AuthorizeAsync(User, ContentStudioPermissions.UseContentStudioAI)).Succeeded;
+        var canUse = (await authorization.AuthorizeAsync(User, ContentStudioPermissions.UseContentStudioAI));
         var remoteOptions = configuration.GetSection("ContentStudio:RemoteAuthoring").Get<ContentStudioRemoteAuthoringOptions>()
             ?? new ContentStudioRemoteAuthoringOptions();
         var canReviewRemote = remoteOptions.Enabled
-            && (await authorization.AuthorizeAsync(User, ContentStudioPermissions.UseContentStudioRemoteAuthoring)).Succeeded;
+            && (await authorization.AuthorizeAsync(User, ContentStudioPermissions.UseContentStudioRemoteAuthoring));
         var payload = new Dictionary<string, object?>
         {
             ["enabled"] = options.Enabled,
@@ -79,7 +79,7 @@ public sealed class ContentStudioAiController : ContentStudioApiControllerBase
         if (monthlyTokenBudget > 0
             && (await authorization.AuthorizeAsync(
                 User,
-                ContentStudioPermissions.ManageContentStudioAI)).Succeeded)
+                ContentStudioPermissions.ManageContentStudioAI)))
         {
             payload["monthlyTokenUsage"] = await tokenBudget.GetUsageAsync(monthlyTokenBudget);
         }
@@ -157,7 +157,7 @@ public sealed class ContentStudioAiController : ContentStudioApiControllerBase
                 "ContentPreview",
                 new
                 {
-                    previewToken = token,
+                    token = token,
                 });
             if (string.IsNullOrWhiteSpace(previewUrl))
             {
@@ -196,7 +196,7 @@ public sealed class ContentStudioAiController : ContentStudioApiControllerBase
         var permission = assistant.IsRemoteProposal(User, id)
             ? ContentStudioPermissions.UseContentStudioRemoteAuthoring
             : ContentStudioPermissions.UseContentStudioAI;
-        if (!(await authorization.AuthorizeAsync(User, permission)).Succeeded)
+        if (!(await authorization.AuthorizeAsync(User, permission)))
         {
             throw new ContentStudioAiException(
                 "You cannot review this proposal.",

@@ -38,10 +38,10 @@ public sealed class StudioMetadataController(
     {
         var schema = await schemaService.BuildAsync(User);
         var tokens = antiforgery.GetAndStoreTokens(HttpContext);
-        var canManageMedia = (await authorizationService.AuthorizeAsync(User, MediaPermissions.ManageMedia)).Succeeded;
-        var canManageTaxonomies = (await authorizationService.AuthorizeAsync(User, global::OrchardCore.Taxonomies.Permissions.ManageTaxonomies)).Succeeded;
-        var canManageMenus = (await authorizationService.AuthorizeAsync(User, global::OrchardCore.Menu.Permissions.ManageMenu)).Succeeded;
-        var canAccessAdmin = (await authorizationService.AuthorizeAsync(User, AdminPermissions.AccessAdminPanel)).Succeeded;
+        var canManageMedia = await authorizationService.AuthorizeAsync(User, MediaPermissions.ManageMedia);
+        var canManageTaxonomies = await authorizationService.AuthorizeAsync(User, global::OrchardCore.Taxonomies.Permissions.ManageTaxonomies);
+        var canManageMenus = await authorizationService.AuthorizeAsync(User, global::OrchardCore.Menu.Permissions.ManageMenu);
+        var canAccessAdmin = await authorizationService.AuthorizeAsync(User, AdminPermissions.AccessAdminPanel);
         var canManageSettings = await settingsService.CanManageAnyAsync(User);
         var site = await siteService.GetSiteSettingsAsync();
         var siteUrl = TenantUrl(string.Empty);
@@ -49,16 +49,16 @@ public sealed class StudioMetadataController(
         var login = $"{TenantUrl(userOptions.Value.LoginPath)}?returnUrl={Uri.EscapeDataString(TenantUrl("content-studio"))}";
 
         return new StudioManifest(
-            SchemaVersion: "1.0",
-            MinimumContractVersion: 10,
-            ApplicationName: "Content Studio",
-            Culture: StudioCulture.ResolveUiCulture(HttpContext),
-            TenantName: shellSettings.Name,
+            ApiVersion: "1.0",
+            ContractVersion: 10,
+            ProductName: "Content Studio",
+            UiCulture: StudioCulture.ResolveUiCulture(HttpContext),
+            Tenant: shellSettings.Name,
             Workspace: new StudioWorkspace(
-                Name: string.IsNullOrWhiteSpace(site.SiteName) ? shellSettings.Name : site.SiteName,
-                Url: siteUrl,
+                SiteName: string.IsNullOrWhiteSpace(site.SiteName) ? shellSettings.Name : site.SiteName,
+                SiteUrl: siteUrl,
                 AdminUrl: TenantUrl("Admin"),
-                LogoutUrl: logout,
+                SignOutUrl: logout,
                 LoginUrl: login),
             User: new StudioUser(User.Identity?.Name),
             Capabilities: new GlobalCapabilities(
@@ -79,7 +79,7 @@ public sealed class StudioMetadataController(
                     ModuleUrl: TenantUrl(extension.ModuleUrl),
                     StyleUrls: (extension.StyleUrls ?? Array.Empty<string>()).Select(TenantUrl).ToArray()))
                 .ToArray(),
-            Security: new StudioAntiforgery(
+            Antiforgery: new StudioAntiforgery(
                 HeaderName: tokens.HeaderName ?? "RequestVerificationToken",
                 RequestToken: tokens.RequestToken!));
     }

@@ -1,0 +1,7 @@
+namespace ZenriTra.OrchardCore.ContentStudio.Api.Services;
+
+public enum ContentStudioFieldScope
+{
+    ContentDefinition,
+    CustomSettingsDefinition,
+}

@@ -1,0 +1,14 @@
+namespace ZenriTra.OrchardCore.ContentStudio.Api.Services;
+
+public enum ContentStudioSettingsMutationFailure
+{
+    None,
+    Forbidden,
+    NotFound,
+    VersionTagRequired,
+    VersionConflict,
+    InvalidRequest,
+    Conflict,
+    Mutation,
+    Validation,
+}

@@ -1,0 +1,3 @@
+namespace ZenriTra.OrchardCore.ContentStudio.Api.Models;
+
+public sealed record MediaUploadConstraints(IReadOnlyList<string> AllowedExtensions, long MaxFileSize);

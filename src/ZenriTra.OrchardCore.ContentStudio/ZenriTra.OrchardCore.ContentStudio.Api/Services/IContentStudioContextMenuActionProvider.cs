@@ -1,0 +1,6 @@
+namespace ZenriTra.OrchardCore.ContentStudio.Api.Services;
+
+public interface IContentStudioContextMenuActionProvider
+{
+    Task PopulateAsync(ContentStudioContextMenuActionContext context);
+}

@@ -1,0 +1,1 @@
+// Placeholder for the Content Studio preview bridge script: the front-end is built outside this repository.

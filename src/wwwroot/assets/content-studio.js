@@ -1,0 +1,1 @@
+// Placeholder for the Content Studio editor bundle: the front-end is built outside this repository.
