@@ -33,7 +33,7 @@ public sealed class StudioHost : WebApplicationFactory<Program>
     /// <summary>A client signed in as <paramref name="user"/> (password from the example's appsettings), null for anonymous.</summary>
     public HttpClient Client(string? user = "editor")
     {
-        var client = CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        var client = CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false, BaseAddress = ClientOptions.BaseAddress });
         if (user is not null)
         {
             var token = Convert.ToBase64String(Encoding.UTF8.GetBytes($"{user}:{user}-password"));

@@ -5,12 +5,6 @@ namespace ZenriTra.OrchardCore.ContentStudio.Api.Feedback;
 /// <summary>Checks a feedback request field by field and trims what it keeps.</summary>
 public static class ContentStudioFeedbackRequestParser
 {
-    public const int MaxMessageLength = 4_000;
-    public const int MaxRouteLength = 2_048;
-    public const int MaxIdLength = 64;
-    public const int MaxContentTypeLength = 255;
-    public const int MaxContextLength = 64 * 1024;
-
     /// <summary>The longest screenshot data URL: what fits in the 2.2 MB request beside the other fields.</summary>
     public const int MaxScreenshotLength = 2_000_000;
 
@@ -29,16 +23,7 @@ public static class ContentStudioFeedbackRequestParser
             return Fail("feedback_message_required", "Write a message.");
         }
 
-        if (message.Length > MaxMessageLength)
-        {
-            return Fail("feedback_message_too_long", $"The message may have at most {MaxMessageLength} characters.");
-        }
-
         var route = NullIfEmpty(request.Route);
-        if (route is not null && (route.Length > MaxRouteLength || route.Any(char.IsControl)))
-        {
-            return Fail("feedback_route_invalid", $"The route must be a single line of at most {MaxRouteLength} characters.");
-        }
 
         var contentItemId = NullIfEmpty(request.ContentItemId);
         if (contentItemId is not null && !IsId(contentItemId))
@@ -53,8 +38,7 @@ public static class ContentStudioFeedbackRequestParser
         }
 
         var contentType = NullIfEmpty(request.ContentType);
-        if (contentType is not null &&
-            (contentType.Length > MaxContentTypeLength || !contentType.All(character => char.IsAsciiLetterOrDigit(character) || character == '_')))
+        if (contentType is not null && !contentType.All(character => char.IsAsciiLetterOrDigit(character) || character == '_'))
         {
             return Fail("feedback_content_type_invalid", "The content type is not a content type name.");
         }
@@ -63,9 +47,9 @@ public static class ContentStudioFeedbackRequestParser
         if (request.Context is not null)
         {
             context = request.Context as JsonObject;
-            if (context is null || context.ToJsonString().Length > MaxContextLength)
+            if (context is null)
             {
-                return Fail("feedback_context_invalid", $"The context must be a JSON object of at most {MaxContextLength} characters.");
+                return Fail("feedback_context_invalid", "The context must be a JSON object.");
             }
         }
 
@@ -79,7 +63,7 @@ public static class ContentStudioFeedbackRequestParser
     }
 
     private static bool IsId(string value)
-        => value.Length <= MaxIdLength && value.All(character => char.IsAsciiLetterOrDigit(character) || character is '-' or '_');
+        => value.All(character => char.IsAsciiLetterOrDigit(character) || character is '-' or '_');
 
     private static bool IsScreenshot(string value)
     {

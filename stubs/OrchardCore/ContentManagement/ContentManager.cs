@@ -116,6 +116,7 @@ internal sealed class ContentManager(
         var draft = latest.Clone();
         draft.Id = 0;
         draft.ContentItemVersionId = IdGenerator.GenerateId();
+        draft.CreatedUtc = clock.UtcNow;
         draft.Published = false;
         draft.Latest = true;
         latest.Latest = false;
@@ -330,7 +331,7 @@ internal sealed class ContentManager(
         contentItem.Id = 0;
         contentItem.ContentItemVersionId = IdGenerator.GenerateId();
         contentItem.Published = false;
-        contentItem.ModifiedUtc = clock.UtcNow;
+        contentItem.CreatedUtc = contentItem.ModifiedUtc = clock.UtcNow;
         await MarkOtherVersionsAsync(contentItem, clearLatest: true, clearPublished: false);
         contentItem.Latest = true;
         await session.SaveAsync(contentItem);

@@ -20,6 +20,7 @@ using OrchardCore.Infrastructure.Html;
 using OrchardCore.Locking.Distributed;
 using OrchardCore.Modules;
 using OrchardCore.Modules.Manifest;
+using OrchardCore.RemoteManagement;
 using OrchardCore.Security;
 using OrchardCore.Settings;
 using OrchardCore.Users;
@@ -123,6 +124,7 @@ namespace Microsoft.AspNetCore.Builder
                     startup.Configure(app, routes, app.ApplicationServices);
                 }
 
+                routes.MapRemoteManagementCapabilities();
                 routes.MapControllers();
                 routes.MapControllerRoute("areas", "{area:exists}/{controller}/{action}/{id?}");
             });

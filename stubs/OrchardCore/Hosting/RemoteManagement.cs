@@ -1,5 +1,8 @@
 // Stand-in for Orchard Core's remote management (OrchardCore.RemoteManagement): capability providers, the access permission and CLI metadata kept on endpoints.
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Routing;
+using OrchardCore.Security;
 using OrchardCore.Security.Permissions;
 
 namespace OrchardCore.RemoteManagement;
@@ -56,4 +59,24 @@ public static class CliEndpointConventionBuilderExtensions
     /// <summary>Keeps the CLI metadata on the endpoint.</summary>
     public static RouteHandlerBuilder WithCliCommand(this RouteHandlerBuilder builder, CliOperationMetadata metadata)
         => builder.WithMetadata(metadata);
+}
+
+public static class RemoteManagementEndpointRouteBuilderExtensions
+{
+    /// <summary>Lists what the registered capability providers report, for a client signed in under "Api" with AccessRemoteManagement.</summary>
+    public static RouteHandlerBuilder MapRemoteManagementCapabilities(this IEndpointRouteBuilder routes) =>
+        routes.MapGet("api/remote-management/capabilities", async (IEnumerable<IRemoteManagementCapabilityProvider> providers) =>
+            {
+                var capabilities = new List<RemoteManagementCapability>();
+                foreach (var provider in providers)
+                {
+                    capabilities.AddRange(await provider.GetCapabilitiesAsync());
+                }
+
+                return Results.Ok(capabilities);
+            })
+            .RequireAuthorization(policy => policy
+                .AddAuthenticationSchemes("Api")
+                .RequireAuthenticatedUser()
+                .AddRequirements(new PermissionRequirement(RemoteManagementPermissions.AccessRemoteManagement)));
 }

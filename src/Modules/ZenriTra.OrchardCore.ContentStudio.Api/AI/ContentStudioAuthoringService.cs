@@ -307,7 +307,7 @@ internal sealed class ContentStudioAuthoringService(
     {
         var options = chatOptions ?? RequireEnabled();
         var schema = await BuildSchemaAsync(user, options);
-        var types = schema.Types.Values.Where(type => ContentStudioAiAuthoringPolicy.IsRootAllowed(type, options)).Select(type => type.Name).ToArray();
+        var types = schema.Types.Values.Where(type => type.Flags.Listable && ContentStudioAiAuthoringPolicy.IsRootAllowed(type, options)).Select(type => type.Name).ToArray();
         if (types.Length == 0)
         {
             return new { items = Array.Empty<object>() };
