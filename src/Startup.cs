@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Routing;
 using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
@@ -58,7 +59,6 @@ public sealed class Startup : StartupBase
 
         services.AddScoped<IContentHandler, ContentStudioImportedTitlesHandler>();
         services.AddTransient<IConfigureOptions<ResourceManagementOptions>, ResourceManagementOptionsConfiguration>();
-        services.AddTransient<Microsoft.AspNetCore.Hosting.IStartupFilter, PreviewFontCorsStartupFilter>();
         services.Configure<MvcOptions>(options =>
         {
             // The module's request models were written without nullable annotations: a missing value is not an error.
@@ -77,14 +77,6 @@ public sealed class Startup : StartupBase
         });
     }
 
-    // The font CORS middleware sets its header when the response starts, so it has to run
-    // before the static files middleware that serves the module's fonts.
-    private sealed class PreviewFontCorsStartupFilter : Microsoft.AspNetCore.Hosting.IStartupFilter
-    {
-        public Action<IApplicationBuilder> Configure(Action<IApplicationBuilder> next) => app =>
-        {
-            app.UseMiddleware<PreviewFontCorsMiddleware>();
-            next(app);
-        };
-    }
+    public override void Configure(IApplicationBuilder app, IEndpointRouteBuilder routes, IServiceProvider serviceProvider)
+        => app.UseMiddleware<PreviewFontCorsMiddleware>();
 }

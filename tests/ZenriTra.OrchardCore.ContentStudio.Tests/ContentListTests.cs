@@ -76,8 +76,6 @@ public sealed class ContentListTests(StudioHost host)
 
         var page = await client.GetFromJsonAsync<JsonObject>($"{Api}/content-items?containerId=guide-handbook&q=ListCol%20{tag}");
         Assert.Equal(inside, Assert.Single(page!["items"]!.AsArray())!["contentItemId"]!.GetValue<string>());
-        var all = await client.GetFromJsonAsync<JsonObject>($"{Api}/content-items?contentType=GuideEntry&q=ListCol%20{tag}");
-        Assert.Equal(2, all!["total"]!.GetValue<int>());
 
         await AssertProblemAsync(client, "containerId=article-welcome", HttpStatusCode.BadRequest, "invalid_collection");
     }

@@ -113,21 +113,20 @@ namespace Microsoft.AspNetCore.Builder
         /// </summary>
         public static IApplicationBuilder UseOrchardCore(this IApplicationBuilder app)
         {
+            // The startups add their middleware ahead of the host's static files, routing and sign-in.
+            var routes = (IEndpointRouteBuilder)app;
+            foreach (var startup in app.ApplicationServices.GetRequiredService<OrchardStartups>().Startups)
+            {
+                startup.Configure(app, routes, app.ApplicationServices);
+            }
+
             app.UseDisplayStandIn();
             app.UseRouting();
             app.UseAuthentication();
             app.UseAuthorization();
-            app.UseEndpoints(routes =>
-            {
-                foreach (var startup in app.ApplicationServices.GetRequiredService<OrchardStartups>().Startups)
-                {
-                    startup.Configure(app, routes, app.ApplicationServices);
-                }
-
-                routes.MapRemoteManagementCapabilities();
-                routes.MapControllers();
-                routes.MapControllerRoute("areas", "{area:exists}/{controller}/{action}/{id?}");
-            });
+            routes.MapRemoteManagementCapabilities();
+            routes.MapControllers();
+            routes.MapControllerRoute("areas", "{area:exists}/{controller}/{action}/{id?}");
 
             return app;
         }
