@@ -33,8 +33,6 @@ namespace YesSql
 
     public interface IQuery<T> where T : class
     {
-        IQuery<T> Skip(int count);
-
         IQuery<T> Take(int count);
 
         Task<T?> FirstOrDefaultAsync();
@@ -47,8 +45,6 @@ namespace YesSql
         IQuery<T, TIndex> Where(Expression<Func<TIndex, bool>> predicate);
 
         IQuery<T, TIndex> OrderBy(Expression<Func<TIndex, object?>> keySelector);
-
-        IQuery<T, TIndex> OrderByDescending(Expression<Func<TIndex, object?>> keySelector);
     }
 
     public interface IQueryIndex<TIndex> where TIndex : MapIndex
@@ -385,7 +381,6 @@ namespace YesSql
     {
         private readonly List<Func<TIndex, bool>> _predicates = [];
         private (Func<TIndex, object?> Key, bool Descending)? _ordering;
-        private int _skip;
         private int? _take;
 
         public IQuery<T, TIndex> Where(Expression<Func<TIndex, bool>> predicate)
@@ -395,14 +390,6 @@ namespace YesSql
         }
 
         public IQuery<T, TIndex> OrderBy(Expression<Func<TIndex, object?>> keySelector) => Sort(keySelector, false);
-
-        public IQuery<T, TIndex> OrderByDescending(Expression<Func<TIndex, object?>> keySelector) => Sort(keySelector, true);
-
-        public IQuery<T> Skip(int count)
-        {
-            _skip = count;
-            return this;
-        }
 
         public IQuery<T> Take(int count)
         {
@@ -414,7 +401,7 @@ namespace YesSql
 
         public Task<IEnumerable<T>> ListAsync()
         {
-            var ids = Ids().Skip(_skip);
+            var ids = Ids();
             var documents = (_take is { } take ? ids.Take(take) : ids).Select(id => (T)session.Load(id)!).ToArray();
             return Task.FromResult<IEnumerable<T>>(documents);
         }

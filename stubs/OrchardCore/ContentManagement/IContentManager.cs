@@ -50,7 +50,6 @@ public sealed class VersionOptions
     {
         IsLatest = isLatest;
         IsPublished = isPublished;
-        IsDraft = isDraft;
         IsDraftRequired = isDraftRequired;
     }
 
@@ -69,8 +68,6 @@ public sealed class VersionOptions
     public bool IsLatest { get; }
 
     public bool IsPublished { get; }
-
-    public bool IsDraft { get; }
 
     public bool IsDraftRequired { get; }
 }

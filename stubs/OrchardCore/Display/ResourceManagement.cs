@@ -43,20 +43,14 @@ public class ResourceDefinition
 
     internal string? Url { get; private set; }
 
-    internal string? UrlDebug { get; private set; }
-
-    internal string? Version { get; private set; }
-
     public ResourceDefinition SetUrl(string url, string? urlDebug = null)
     {
         Url = url;
-        UrlDebug = urlDebug;
         return this;
     }
 
     public ResourceDefinition SetVersion(string version)
     {
-        Version = version;
         return this;
     }
 }
@@ -76,8 +70,6 @@ public class RequireSettings
 
     internal bool Head { get; private set; }
 
-    internal bool Cdn { get; private set; }
-
     public RequireSettings AtHead()
     {
         Head = true;
@@ -86,7 +78,6 @@ public class RequireSettings
 
     public RequireSettings UseCdn(bool cdn)
     {
-        Cdn = cdn;
         return this;
     }
 }
