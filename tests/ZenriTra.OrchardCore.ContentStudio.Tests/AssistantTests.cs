@@ -2,6 +2,8 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace ZenriTra.OrchardCore.ContentStudio.Tests;
 
@@ -33,6 +35,28 @@ public sealed class AssistantTests(StudioHost host)
         Assert.Equal("/content/TitlePart/Title", change!["path"]!.GetValue<string>());
         Assert.NotNull(change["before"]);
         Assert.Equal("Home by assistant", change["after"]!.GetValue<string>());
+    }
+
+    [Fact]
+    public async Task Chat_WhenTheMonthlyBudgetIsSpent_Is429()
+    {
+        var configuration = host.Services.GetRequiredService<IConfiguration>();
+        var writer = await host.WriterAsync();
+        var used = (await writer.GetFromJsonAsync<JsonObject>($"{Ai}/config"))!["monthlyTokenUsage"]!["used"]!.GetValue<long>();
+        var budget = configuration["ContentStudio:AI:MonthlyTokenBudget"];
+        configuration["ContentStudio:AI:MonthlyTokenBudget"] = (used + 1).ToString();
+        try
+        {
+            var first = await writer.PostAsJsonAsync($"{Ai}/chat", new { message = "hello" });
+            var second = await writer.PostAsJsonAsync($"{Ai}/chat", new { message = "hello" });
+
+            Assert.Equal(HttpStatusCode.OK, first.StatusCode);
+            Assert.Equal(HttpStatusCode.TooManyRequests, second.StatusCode);
+        }
+        finally
+        {
+            configuration["ContentStudio:AI:MonthlyTokenBudget"] = budget;
+        }
     }
 
     [Fact]
