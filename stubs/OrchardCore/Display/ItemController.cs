@@ -2,6 +2,7 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using OrchardCore.ContentManagement;
+using OrchardCore.Security.Permissions;
 using OrchardCore.ContentManagement.Display;
 using OrchardCore.DisplayManagement.ModelBinding;
 
@@ -15,32 +16,22 @@ public sealed class ItemController(
     IAuthorizationService authorizationService) : Controller
 {
     [HttpGet("Contents/ContentItems/{contentItemId}")]
-    public async Task<IActionResult> Display(string contentItemId)
-    {
-        var contentItem = await contentManager.GetAsync(contentItemId, VersionOptions.Published);
-        if (contentItem is null)
-        {
-            return NotFound();
-        }
-
-        if (!await authorizationService.AuthorizeAsync(User, CommonPermissions.ViewContent, contentItem))
-        {
-            return Forbid();
-        }
-
-        return View(await contentItemDisplayManager.BuildDisplayAsync(contentItem, updateModelAccessor.ModelUpdater, "Detail"));
-    }
+    public Task<IActionResult> Display(string contentItemId)
+        => ShowAsync(contentItemId, VersionOptions.Published, CommonPermissions.ViewContent);
 
     [HttpGet("Contents/ContentItems/{contentItemId}/Preview")]
-    public async Task<IActionResult> Preview(string contentItemId)
+    public Task<IActionResult> Preview(string contentItemId)
+        => ShowAsync(contentItemId, VersionOptions.Latest, CommonPermissions.PreviewContent);
+
+    private async Task<IActionResult> ShowAsync(string contentItemId, VersionOptions version, Permission permission)
     {
-        var contentItem = await contentManager.GetAsync(contentItemId, VersionOptions.Latest);
+        var contentItem = await contentManager.GetAsync(contentItemId, version);
         if (contentItem is null)
         {
             return NotFound();
         }
 
-        if (!await authorizationService.AuthorizeAsync(User, CommonPermissions.PreviewContent, contentItem))
+        if (!await authorizationService.AuthorizeAsync(User, permission, contentItem))
         {
             return Forbid();
         }
