@@ -40,15 +40,21 @@ public sealed class ContentItemsTests(StudioHost host)
         var writer = await host.WriterAsync();
         var id = Id("create");
 
-        var (status, body, _) = await SendAsync(writer, HttpMethod.Post, Api, null, Item("""
+        var (status, body, etag) = await SendAsync(writer, HttpMethod.Post, Api, null, Item("""
             {"ContentItemId":"@id","ContentType":"Page","TitlePart":{"Title":"Created @id"},
-             "Blocks":{"ContentItems":[{"ContentItemId":"@idb","ContentType":"TextBlock","TextBlock":{"Body":{"Text":"Hi"}}}]}}
+             "Blocks":{"ContentItems":[{"ContentItemId":" @idb ","ContentType":"TextBlock","TextBlock":{"Body":{"Text":"Hi"}}}]}}
             """, id));
 
         Assert.Equal(HttpStatusCode.Created, status);
         Assert.Equal(id, body!["contentItem"]!["ContentItemId"]!.GetValue<string>());
         Assert.Equal("draft", body["status"]!.GetValue<string>());
         Assert.Equal("Hi", body["contentItem"]!["Blocks"]!["ContentItems"]![0]!["TextBlock"]!["Body"]!["Text"]!.GetValue<string>());
+        Assert.Equal($"{id}b", body["contentItem"]!["Blocks"]!["ContentItems"]![0]!["ContentItemId"]!.GetValue<string>());
+        var (_, saved, _) = await SendAsync(writer, HttpMethod.Put, $"{Api}/{id}", etag, Item("""
+            {"ContentItemId":"@id","ContentType":"Page","TitlePart":{"Title":"Created @id"},
+             "Blocks":{"ContentItems":[{"ContentItemId":"@ID","ContentType":"TextBlock"}]}}
+            """.Replace("@ID", $"{id}B".ToUpperInvariant()), id));
+        Assert.Equal($"{id}b", saved!["contentItem"]!["Blocks"]!["ContentItems"]![0]!["ContentItemId"]!.GetValue<string>());
         var (missing, problem, _) = await SendAsync(writer, HttpMethod.Post, Api, null, Item("""{"ContentType":"Page","TitlePart":{"Title":""}}"""));
         Assert.Equal(HttpStatusCode.UnprocessableEntity, missing);
         Assert.NotNull(problem!["errors"]!["/content/TitlePart/Title"]);

@@ -207,7 +207,7 @@ internal sealed class ContentStudioContentMutationService : IContentStudioConten
                     await _contentHandlers.InvokeAsync((handler, context) => handler.UpdatingAsync(context), updateContext, _logger);
                 }
 
-                MergeEditableContent(editable, requestedItem);
+                MergeEditableContent(editable, requestedItem, existingItem.ContentItemId);
                 ContentStudioContentItemPolicy.ApplyEditableDisplayText(editable, existingDefinition);
                 SanitizeAndValidateFields(editable, existingDefinition, itemPath, validation);
 
@@ -262,7 +262,7 @@ internal sealed class ContentStudioContentMutationService : IContentStudioConten
                 return (resultItems, ContentStudioContentMutationResult.Failure(validation, "contained_content_create_canceled", $"Creating the contained {newDefinition.DisplayName} item was canceled."));
             }
 
-            MergeEditableContent(newItem, requestedItem);
+            MergeEditableContent(newItem, requestedItem, requestedId);
             ContentStudioContentItemPolicy.ApplyEditableDisplayText(newItem, newDefinition);
             SanitizeAndValidateFields(newItem, newDefinition, itemPath, validation);
 
@@ -356,10 +356,10 @@ internal sealed class ContentStudioContentMutationService : IContentStudioConten
         }
     }
 
-    private static void MergeEditableContent(ContentItem target, ContentItem submitted)
+    private static void MergeEditableContent(ContentItem target, ContentItem submitted, string contentItemId)
     {
         target.Merge(((JsonObject)submitted.Content).DeepClone(), UpdateJsonMergeSettings);
-        target.ContentItemId = submitted.ContentItemId;
+        target.ContentItemId = contentItemId;
         target.DisplayText = submitted.DisplayText;
     }
 

@@ -259,13 +259,14 @@ public sealed class ContentPickersController : ContentStudioApiControllerBase
         foreach (var item in items)
         {
             var localizationSet = ((JsonObject)item.Content)["LocalizationPart"]?["LocalizationSet"]?.GetValue<string>();
-            if (string.IsNullOrWhiteSpace(localizationSet) || !localizationSets.Add(localizationSet))
+            if (string.IsNullOrWhiteSpace(localizationSet) || localizationSets.Contains(localizationSet))
             {
                 continue;
             }
 
             if (await _authorizationService.AuthorizeAsync(User, Permissions.ViewContent, item))
             {
+                localizationSets.Add(localizationSet);
                 options.Add(new PickerOption(localizationSet, item.DisplayText ?? localizationSet));
             }
         }
