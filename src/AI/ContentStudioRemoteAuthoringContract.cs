@@ -4,7 +4,8 @@ using Microsoft.OpenApi;
 
 namespace ZenriTra.OrchardCore.ContentStudio.Api.AI;
 
-internal static partial class ContentStudioRemoteAuthoringContract
+/// <summary>Owns the canonical remote editing wire contract and OpenAPI shape.</summary>
+internal static class ContentStudioRemoteAuthoringContract
 {
     public const string TypesListSummary = "List eligible root content types. Check canCreate, canUpdate, capabilities.allowCreate, capabilities.allowUpdate, capabilities.allowRemoveBlocks, capabilities.allowSaveDraft, capabilities.allowPublish, capabilities.maxOperations, capabilities.proposalExpiresInMinutes, capabilities.previewExpiresInMinutes, capabilities.proposalStorage, and capabilities.proposalLostOnRestart before proposing work. blockCatalog entries report canFullyPopulate/readOnlyFields; allowPublish is always false.";
     public const string SearchSummary = "Search up to 30 authorized content items by title (query is limited to 200 characters). Inspect a matching item before proposing an update.";
