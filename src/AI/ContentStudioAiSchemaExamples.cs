@@ -370,9 +370,9 @@ internal static class ContentStudioAiSchemaExamples
             return output;
         }
 
-        foreach (var issueOption in options)
+        foreach (var rawOption in options)
         {
-            var rawValue = issueOption?["Value"] ?? issueOption?[ValueProperty];
+            var rawValue = rawOption?["Value"] ?? rawOption?[ValueProperty];
             if (rawValue is null)
             {
                 continue;
@@ -382,7 +382,7 @@ internal static class ContentStudioAiSchemaExamples
             {
                 [ValueProperty] = rawValue.DeepClone(),
             };
-            var rawName = issueOption?["Name"] ?? issueOption?["name"];
+            var rawName = rawOption?["Name"] ?? rawOption?["name"];
             if (rawName is not null && rawName.ToString() != rawValue.ToString())
             {
                 option["name"] = rawName.ToString();

@@ -34,7 +34,7 @@ internal sealed class ContentStudioAuthoringService(
     {
         var response = await schemaService.BuildAsync(user);
         var scopedTypes = new Dictionary<string, ContentTypeSchema>(StringComparer.Ordinal);
-        var ordered = new Queue<ContentTypeSchema>();
+        var pending = new Queue<ContentTypeSchema>();
 
         foreach (var root in response.Types.Values.Where(type => ContentStudioAiAuthoringPolicy.IsRootAllowed(type, options)))
         {
@@ -42,11 +42,11 @@ internal sealed class ContentStudioAuthoringService(
             if (definition is not null && definition.Parts.Any(part =>
                     part.PartDefinition.Name == "ContentStudioPart"))
             {
-                ordered.Enqueue(root);
+                pending.Enqueue(root);
             }
         }
 
-        while (ordered.TryDequeue(out var type))
+        while (pending.TryDequeue(out var type))
         {
             if (!scopedTypes.TryAdd(type.Name, type))
             {
@@ -60,7 +60,7 @@ internal sealed class ContentStudioAuthoringService(
                         (bag.AllowedContentTypes?.Contains(child.Name, StringComparer.Ordinal) == true ||
                          child.Stereotype is not null && bag.AllowedStereotypes?.Contains(child.Stereotype, StringComparer.Ordinal) == true)))
                 {
-                    ordered.Enqueue(child);
+                    pending.Enqueue(child);
                 }
             }
         }

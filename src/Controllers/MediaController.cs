@@ -90,7 +90,7 @@ public sealed class MediaController : ContentStudioApiControllerBase
         {
             return NotFound();
         }
-        var (entries, foldersEntries) = await BrowseEntriesAsync(directory, recursive, imagesOnly);
+        var (entries, recursiveFolders) = await BrowseEntriesAsync(directory, recursive, imagesOnly);
         var paginated = MediaBrowsePaging.Select(
             entries,
             ContentStudioControllerUtilities.TrimSearch(q),
@@ -101,7 +101,7 @@ public sealed class MediaController : ContentStudioApiControllerBase
             true,
             directory,
             new SafeList<MediaFolder>(recursive
-                ? foldersEntries.OrderBy(entry => entry.Name, StringComparer.OrdinalIgnoreCase)
+                ? recursiveFolders.OrderBy(entry => entry.Name, StringComparer.OrdinalIgnoreCase)
                     .Select(entry => new MediaFolder(entry.Path, entry.Name))
                 : paginated.Entries.Where(entry => entry.IsDirectory).Select(entry => new MediaFolder(entry.Path, entry.Name))),
             new SafeList<MediaAsset>(paginated.Entries.Where(entry => !entry.IsDirectory).Select(MapMedia)),

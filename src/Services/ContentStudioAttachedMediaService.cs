@@ -68,10 +68,10 @@ internal sealed class ContentStudioAttachedMediaService(
             relocatedTemporaryFiles.TryGetValue(move.SourcePath, out var currentPath);
             if (move.Copy || currentPath is not null)
             {
-                var copiedPath = await _attachedMediaFieldFileService.CopyFilesAsync(
+                var copiedPaths = await _attachedMediaFieldFileService.CopyFilesAsync(
                     [currentPath ?? move.SourcePath],
                     move.Owner);
-                move.Paths[move.Index] = copiedPath[0];
+                move.Paths[move.Index] = copiedPaths[0];
             }
             else
             {

@@ -19,9 +19,9 @@ internal static class ContentStudioContentItemPolicy
 
         var titlePartSettings = titlePart.Settings["TitlePartSettings"] as JsonObject;
         var options = titlePartSettings?["Options"];
-        var position = options?.ToString();
+        var option = options?.ToString();
         var isEditable = options is null ||
-            position is "0" or "Editable" or "3" or "EditableRequired";
+            option is "0" or "Editable" or "3" or "EditableRequired";
         if (!isEditable)
         {
             return;

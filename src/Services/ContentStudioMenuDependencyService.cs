@@ -46,24 +46,22 @@ public sealed class ContentStudioMenuDependencyService : IContentStudioMenuDepen
         foreach (var menu in menus)
         {
             var content = (JsonObject)menu.Content;
-            var linksAreStatic = FindLinks(content["MenuItemsListPart"]?["MenuItems"] as JsonArray, contentItemId);
-            if (linksAreStatic.Count == 0)
+            var linksHideWhenUnpublished = FindLinks(content["MenuItemsListPart"]?["MenuItems"] as JsonArray, contentItemId);
+            if (linksHideWhenUnpublished.Count == 0)
             {
                 continue;
             }
 
-            var canDelete = await _authorizationService.AuthorizeAsync(user, global::OrchardCore.Menu.Permissions.ManageMenu, menu);
-            var canReadTarget = canDelete
+            var canManageMenu = await _authorizationService.AuthorizeAsync(user, global::OrchardCore.Menu.Permissions.ManageMenu, menu);
+            var canViewMenu = canManageMenu
                 && await _authorizationService.AuthorizeAsync(user, CommonPermissions.ViewContent, menu);
             dependencies.Add(new ContentMenuDependency(
                 menu.ContentItemId,
-                canReadTarget ? menu.DisplayText : null,
-                linksAreStatic.All(link => link)));
+                canViewMenu ? menu.DisplayText : null,
+                linksHideWhenUnpublished.All(link => link)));
         }
 
-        var resolved = new List<ContentMenuDependency>();
-        resolved.AddRange(dependencies.OrderBy(dependency => dependency.DisplayText, StringComparer.OrdinalIgnoreCase));
-        return resolved;
+        return dependencies.OrderBy(dependency => dependency.DisplayText, StringComparer.OrdinalIgnoreCase).ToList();
     }
 
     /// <summary>

@@ -84,12 +84,12 @@ public sealed partial class ContentStudioSchemaService : IContentStudioSchemaSer
             .Where(definition => capabilities[definition.Name].CanEdit)
             .ToArray();
 
-        var visibleNames = editableDefinitions.Select(static definition => definition.Name).ToHashSet(StringComparer.Ordinal);
-        var visibleStereotypes = editableDefinitions
+        var editableNames = editableDefinitions.Select(static definition => definition.Name).ToHashSet(StringComparer.Ordinal);
+        var editableStereotypes = editableDefinitions
             .Select(static definition => definition.GetStereotype())
             .Where(static stereotype => !string.IsNullOrWhiteSpace(stereotype))
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var visibleTaxonomyTermTypes = editableDefinitions
+        var editableTaxonomyTermTypes = editableDefinitions
             .Where(ContentStudioContentTypeClassification.HasTermPart)
             .Select(static definition => definition.Name)
             .ToHashSet(StringComparer.Ordinal);
@@ -104,7 +104,7 @@ public sealed partial class ContentStudioSchemaService : IContentStudioSchemaSer
                     !string.Equals(part.PartDefinition.Name, "ContentStudioMenuPart", StringComparison.Ordinal) &&
                     !string.Equals(part.PartDefinition.Name, "ContentStudioTaxonomyPart", StringComparison.Ordinal) &&
                     !string.Equals(part.PartDefinition.Name, "ContentStudioSettingsPart", StringComparison.Ordinal))
-                .Select(part => MapPart(part, visibleNames, visibleStereotypes, visibleTaxonomyTermTypes))
+                .Select(part => MapPart(part, editableNames, editableStereotypes, editableTaxonomyTermTypes))
                 .ToArray();
 
             types[definition.Name] = new ContentTypeSchema(
@@ -132,9 +132,9 @@ public sealed partial class ContentStudioSchemaService : IContentStudioSchemaSer
 
     private ContentPartSchema MapPart(
         ContentTypePartDefinition part,
-        HashSet<string> visibleNames,
-        HashSet<string> visibleStereotypes,
-        HashSet<string> visibleTaxonomyTermTypes)
+        HashSet<string> editableNames,
+        HashSet<string> editableStereotypes,
+        HashSet<string> editableTaxonomyTermTypes)
     {
         var settings = part.GetSettings<ContentTypePartSettings>();
         var fields = part.PartDefinition.Fields.Select(MapField).ToArray();
@@ -145,23 +145,23 @@ public sealed partial class ContentStudioSchemaService : IContentStudioSchemaSer
         var partKind = GetPartKind(isBag, isMenu, isTaxonomy, fields.Length > 0);
         var containedContentTypes = isBag
             ? GetStringArray(part.Settings, "BagPartSettings", "ContainedContentTypes")
-                .Where(visibleNames.Contains)
+                .Where(editableNames.Contains)
                 .ToArray()
             : null;
         var containedStereotypes = isBag
             ? GetStringArray(part.Settings, "BagPartSettings", "ContainedStereotypes")
-                .Where(visibleStereotypes.Contains)
+                .Where(editableStereotypes.Contains)
                 .ToArray()
             : null;
         if (isMenu)
         {
-            containedStereotypes = visibleStereotypes.Contains("MenuItem")
+            containedStereotypes = editableStereotypes.Contains("MenuItem")
                 ? ["MenuItem"]
                 : [];
         }
         else if (isTaxonomy)
         {
-            containedContentTypes = [.. visibleTaxonomyTermTypes];
+            containedContentTypes = [.. editableTaxonomyTermTypes];
             containedStereotypes = [];
         }
 

@@ -114,8 +114,8 @@ internal sealed class ContentStudioAiTokenBudget(
                 }
                 else
                 {
-                    var readOnly = await documents.GetOrCreateMutableAsync();
-                    readOnly.UsedByMonth.TryGetValue(month, out var used);
+                    var document = await documents.GetOrCreateMutableAsync();
+                    document.UsedByMonth.TryGetValue(month, out var used);
                     used = Math.Max(0, used);
                     RequireAvailableBudget(used, monthlyBudget);
                     // Reserve the complete remaining budget while a provider can use any of it.
