@@ -1,11 +1,12 @@
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Http;
 
 namespace ZenriTra.OrchardCore.ContentStudio.Api.AI;
 
 public sealed class ContentStudioAiException(
     string message,
     string code,
-    int statusCode = 422,
+    int statusCode = StatusCodes.Status422UnprocessableEntity,
     IReadOnlyList<ContentStudioAiOperationError>? errors = null,
     Exception? innerException = null) : Exception(message, innerException)
 {
@@ -16,17 +17,17 @@ public sealed class ContentStudioAiException(
     }
 
     public ContentStudioAiException(string message)
-        : this(message, DefaultCode, 422, null, null)
+        : this(message, DefaultCode, StatusCodes.Status422UnprocessableEntity, null, null)
     {
     }
 
     public ContentStudioAiException(string message, Exception? innerException)
-        : this(message, DefaultCode, 422, null, innerException)
+        : this(message, DefaultCode, StatusCodes.Status422UnprocessableEntity, null, innerException)
     {
     }
 
     public ContentStudioAiException(string message, IReadOnlyList<ContentStudioAiOperationError>? errors)
-        : this(message, DefaultCode, 422, errors, null)
+        : this(message, DefaultCode, StatusCodes.Status422UnprocessableEntity, errors, null)
     {
     }
 

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Options;
 
@@ -28,7 +29,7 @@ internal sealed class ContentStudioAiProposalStore : IDisposable
             if (value.Count >= Math.Clamp(limit, 1, 60))
                 throw new ContentStudioAiException(
                     "Please wait a minute before sending another message.",
-                    "ai_rate_limited", 429);
+                    "ai_rate_limited", StatusCodes.Status429TooManyRequests);
 
             // Cleanup wins over fail-closed denial: a well-formed Bearer identity
             // must not be able to starve one first slot for every newly arriving
@@ -42,7 +43,7 @@ internal sealed class ContentStudioAiProposalStore : IDisposable
                 if (_rates.Count >= 10000)
                     throw new ContentStudioAiException(
                         "The assistant is busy. Please try again in a minute.",
-                        "ai_rate_limited", 429);
+                        "ai_rate_limited", StatusCodes.Status429TooManyRequests);
             }
 
             _rates[key] = value with { Count = value.Count + 1 };
@@ -75,7 +76,7 @@ internal sealed class ContentStudioAiProposalStore : IDisposable
         {
             throw new ContentStudioAiException(
                 "This proposal expired. Ask the assistant to prepare it again.",
-                "ai_proposal_expired", 404);
+                "ai_proposal_expired", StatusCodes.Status404NotFound);
         }
         return proposal;
     }

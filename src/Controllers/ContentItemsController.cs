@@ -104,17 +104,17 @@ public sealed class ContentItemsController : ContentStudioApiControllerBase
         author = author?[..Math.Min(author.Length, 200)];
         if (scope is not ("ALL" or "LIBRARY" or "STRUCTURE" or "MENUS" or "TAXONOMIES"))
         {
-            return StudioProblem(400, "Unsupported content scope", "invalid_scope");
+            return StudioProblem(StatusCodes.Status400BadRequest, "Unsupported content scope", "invalid_scope");
         }
 
         if (status is not ("LATEST" or "PUBLISHED" or "PUBLISHED-WITH-DRAFT" or "DRAFT" or "DRAFTS" or "SCHEDULED"))
         {
-            return StudioProblem(400, "Unsupported content status", "invalid_status", "Use latest, published, published-with-draft, draft, drafts, or scheduled.");
+            return StudioProblem(StatusCodes.Status400BadRequest, "Unsupported content status", "invalid_status", "Use latest, published, published-with-draft, draft, drafts, or scheduled.");
         }
 
         if (sort is not ("MODIFIED-DESC" or "MODIFIED-ASC" or "TITLE-ASC" or "TITLE-DESC"))
         {
-            return StudioProblem(400, "Unsupported sort order", "invalid_sort");
+            return StudioProblem(StatusCodes.Status400BadRequest, "Unsupported sort order", "invalid_sort");
         }
 
         var contentTypeFilters = (contentTypes ?? [])
@@ -148,7 +148,7 @@ public sealed class ContentItemsController : ContentStudioApiControllerBase
             HttpContext.RequestAborted);
         if (result.Failure == ContentStudioContentListFailure.ContentTypeNotFound)
         {
-            return StudioProblem(404, "Content type not found", "content_type_not_found");
+            return StudioProblem(StatusCodes.Status404NotFound, "Content type not found", "content_type_not_found");
         }
 
         if (result.Failure == ContentStudioContentListFailure.Forbidden)
@@ -158,7 +158,7 @@ public sealed class ContentItemsController : ContentStudioApiControllerBase
 
         if (result.Failure == ContentStudioContentListFailure.InvalidCollection)
         {
-            return StudioProblem(400, "Invalid Content Studio collection", "invalid_collection");
+            return StudioProblem(StatusCodes.Status400BadRequest, "Invalid Content Studio collection", "invalid_collection");
         }
 
         return result.Response!;
@@ -174,7 +174,7 @@ public sealed class ContentItemsController : ContentStudioApiControllerBase
         var typeDefinition = await _contentDefinitionManager.GetTypeDefinitionAsync(contentType);
         if (typeDefinition is null)
         {
-            return StudioProblem(404, "Content type not found", "content_type_not_found");
+            return StudioProblem(StatusCodes.Status404NotFound, "Content type not found", "content_type_not_found");
         }
 
         var contentItem = await _contentManager.NewAsync(contentType);
@@ -188,7 +188,7 @@ public sealed class ContentItemsController : ContentStudioApiControllerBase
             var collectionContext = await _collectionService.ResolveAsync(User, containerId.Trim());
             if (collectionContext is null || !collectionContext.Allows(contentType))
             {
-                return StudioProblem(400, "Invalid Content Studio collection", "invalid_collection");
+                return StudioProblem(StatusCodes.Status400BadRequest, "Invalid Content Studio collection", "invalid_collection");
             }
 
             await _collectionService.AttachAsync(contentItem, collectionContext);
@@ -335,7 +335,7 @@ public sealed class ContentItemsController : ContentStudioApiControllerBase
         if (!await _contentItemProjectionService.IsVersionableAsync(latest))
         {
             return StudioProblem(
-                409,
+                StatusCodes.Status409Conflict,
                 "Version history is unavailable",
                 "content_not_versionable",
                 "The content type does not have versioning enabled.");
@@ -377,7 +377,7 @@ public sealed class ContentItemsController : ContentStudioApiControllerBase
         if (!await _contentItemProjectionService.IsVersionableAsync(latest))
         {
             return StudioProblem(
-                409,
+                StatusCodes.Status409Conflict,
                 "Version history is unavailable",
                 "content_not_versionable",
                 "The content type does not have versioning enabled.");

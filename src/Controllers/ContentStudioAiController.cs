@@ -148,7 +148,7 @@ public sealed class ContentStudioAiController : ContentStudioApiControllerBase
             var userId = User.FindFirstValue(System.Security.Claims.ClaimTypes.NameIdentifier);
             if (string.IsNullOrWhiteSpace(userId))
             {
-                throw new ContentStudioAiException("Sign in to preview authoring proposals.", "ai_sign_in_required", 401);
+                throw new ContentStudioAiException("Sign in to preview authoring proposals.", "ai_sign_in_required", StatusCodes.Status401Unauthorized);
             }
 
             var token = await previewCache.StoreAsync(preview.ContentItem, userId);
@@ -164,7 +164,7 @@ public sealed class ContentStudioAiController : ContentStudioApiControllerBase
                 throw new ContentStudioAiException(
                     "The page preview could not be opened.",
                     "preview_url_unavailable",
-                    503);
+                    StatusCodes.Status503ServiceUnavailable);
             }
 
             return new
@@ -201,7 +201,7 @@ public sealed class ContentStudioAiController : ContentStudioApiControllerBase
             throw new ContentStudioAiException(
                 "You cannot review this proposal.",
                 "ai_proposal_forbidden",
-                403);
+                StatusCodes.Status403Forbidden);
         }
     }
 

@@ -67,14 +67,14 @@ public sealed class ContentStudioFeedbackController : ContentStudioApiController
         var sink = sinks.LastOrDefault();
         if (sink is null)
         {
-            return StudioProblem(404, "Feedback is not available", "feedback_unavailable", null);
+            return StudioProblem(StatusCodes.Status404NotFound, "Feedback is not available", "feedback_unavailable", null);
         }
 
         var user = User.FindFirstValue(ClaimTypes.NameIdentifier);
         if (!rateLimiter.TryAcquire(user ?? User.Identity?.Name ?? string.Empty))
         {
             return StudioProblem(
-                429,
+                StatusCodes.Status429TooManyRequests,
                 "Too much feedback at once",
                 "feedback_rate_limited",
                 "Please wait a few minutes before sending more feedback.");
@@ -83,7 +83,7 @@ public sealed class ContentStudioFeedbackController : ContentStudioApiController
         var parsed = ContentStudioFeedbackRequestParser.Parse(request);
         if (!parsed.Succeeded)
         {
-            return StudioProblem(422, "The feedback could not be sent", parsed.ErrorCode, parsed.ErrorDetail);
+            return StudioProblem(StatusCodes.Status422UnprocessableEntity, "The feedback could not be sent", parsed.ErrorCode, parsed.ErrorDetail);
         }
 
         var submission = new ContentStudioFeedbackSubmission
@@ -111,7 +111,7 @@ public sealed class ContentStudioFeedbackController : ContentStudioApiController
         {
             logger.LogWarning(exception, "Content Studio feedback could not be stored.");
             return StudioProblem(
-                503,
+                StatusCodes.Status503ServiceUnavailable,
                 "Feedback cannot be stored right now",
                 "feedback_unavailable",
                 "Your message was kept. Try again in a little while.");
