@@ -100,8 +100,7 @@ internal sealed class ContentStudioAiService : IContentStudioAiService
         var userId = GetUserId(user);
         _store.CheckRate(userId, options.MaxRequestsPerMinute);
         ValidateChatRequest(request, options);
-        var httpContext = _httpContextAccessor.HttpContext!;
-        httpContext.Features.Set(ContentPreviewFeature.Instance);
+        _httpContextAccessor.HttpContext!.Features.Set(ContentPreviewFeature.Instance);
         var schema = await BuildAuthoringSchemaAsync(user, options);
 
         var previous = string.IsNullOrEmpty(request.ProposalId)

@@ -111,7 +111,7 @@ public sealed class ContentPreviewController : ContentStudioApiControllerBase
 
         var previewItem = previewSource.ContentItem!;
 
-        previewItem.Merge((JsonObject)((ContentElement)request.ContentItem).Content, UpdateJsonMergeSettings);
+        previewItem.Merge((JsonObject)request.ContentItem.Content, UpdateJsonMergeSettings);
         previewItem.ContentItemId = contentItemId;
         previewItem.Id = -1;
         previewItem.Latest = true;

@@ -53,7 +53,7 @@ internal sealed class ContentStudioContentAuthorizationService : IContentStudioC
                 continue;
             }
 
-            if (await _authorizationService.AuthorizeContentTypeAsync(user, CommonPermissions.ViewContent, definition, (string?)null))
+            if (await _authorizationService.AuthorizeContentTypeAsync(user, CommonPermissions.ViewContent, definition, null))
             {
                 viewableTypes.Add(definition.Name);
                 continue;
