@@ -30,36 +30,36 @@ public sealed class ContentStudioRemoteManagementStartup : StartupBase
     {
         Configure(routes.MapGet("api/content-studio/authoring/types", ListTypesAsync),
             "ApiListContentStudioAuthoringTypes",
-            "List eligible root content types. Check canCreate, canUpdate, capabilities.allowCreate, capabilities.allowUpdate, capabilities.allowRemoveBlocks, capabilities.allowSaveDraft, capabilities.allowPublish, capabilities.maxOperations, capabilities.proposalExpiresInMinutes, capabilities.previewExpiresInMinutes, capabilities.proposalStorage, and capabilities.proposalLostOnRestart before proposing work. blockCatalog entries report canFullyPopulate/readOnlyFields; allowPublish is always false.",
+            ContentStudioRemoteAuthoringContract.TypesListSummary,
             "types-list");
         Configure(routes.MapGet("api/content-studio/authoring/content", SearchAsync),
             "ApiSearchContentStudioAuthoringContent",
-            "Search up to 30 authorized content items by title (query is limited to 200 characters). Inspect a matching item before proposing an update.",
+            ContentStudioRemoteAuthoringContract.SearchSummary,
             "content-search");
         Configure(routes.MapGet("api/content-studio/authoring/schema", SchemaAsync),
             "ApiGetContentStudioAuthoringSchema",
-            "Get schemas for up to four explicit content types, including writable field value keys, allowed BagPart collections and children, bounded addBlock examples, one level of nested child metadata, and schemaHints for writable/read-only fields. Examples include the exact parent BagPart targets and capped child templates. Request deeper child schemas separately.",
+            ContentStudioRemoteAuthoringContract.SchemaSummary,
             "schema-show");
         Configure(routes.MapGet("api/content-studio/authoring/content/{contentItemId}", InspectAsync),
             "ApiInspectContentStudioAuthoringContent",
-            "Inspect one editable item, its route/homepage status, nested content IDs, and current versionTag. For updates, echo that opaque tag exactly in proposals-prepare, including any quote characters; inspect again after a conflict.",
+            ContentStudioRemoteAuthoringContract.InspectSummary,
             "content-inspect");
         Configure(routes.MapPost("api/content-studio/authoring/proposals", ProposeAsync),
             "ApiPrepareContentStudioAuthoringProposal",
-            "Prepare a no-save, no-publish proposal. Create with contentItemId:null, an allowed contentType, and versionTag:null; update with the inspected contentItemId and exact versionTag, and contentType:null. Each operation is discriminated by kind: setTitle.value is plain text; setField requires exact part and field names plus a JSON object using schema-show value keys; addBlock requires the exact writable BagPart name in part and an allowed child contentType, with value as an object of part objects; moveBlock/removeBlock use nested itemId values. Review the preview in Content Studio before any human-requested draft save.",
+            ContentStudioRemoteAuthoringContract.PrepareSummary,
             "proposals-prepare", input: true,
-            description: "Prepare exactly one root target. For a new item, set contentItemId and versionTag to null and set contentType to an exact creatable root type from types-list. For an update, set contentType to null and provide contentItemId plus the exact opaque versionTag from content-inspect; preserve the tag byte-for-byte, including quotes. The request requires summary and operations. setTitle.value is a plain string. setField requires exact writable part and field names, and value must be an object containing only the field's schema-show value keys. addBlock requires part to name a writable BagPart collection on the target; omitting part fails. Set contentType to an allowed child type for that collection, and use value as an object whose keys are the child's exact part names and whose part values are objects. Use schema-show's bounded addBlock example and one-level nested metadata; request deeper child schemas separately. Omit TitlePart when canSetTitle is false. moveBlock requires a nested itemId and a zero-based destination in its existing collection. removeBlock requires a nested itemId and is available only when AllowRemoveBlocks is enabled; root deletion is never available. The operation prepares an in-memory proposal for 15 minutes and does not save or publish. Call proposals-preview for the rendered page and same-user review link. Only save a draft when the human editor explicitly requests it, the same authenticated Orchard user owns the proposal, AllowSaveDraft is true, and current EditContent permission and ETag checks pass. There is no publish tool.")
+            description: ContentStudioRemoteAuthoringContract.PrepareDescription)
             .Accepts<ContentStudioRemoteProposalRequest>("application/json");
         Configure(routes.MapPost("api/content-studio/authoring/proposals/{id}/preview", PreviewAsync),
             "ApiPreviewContentStudioAuthoringProposal",
-            "Render a short-lived proposal preview and same-user Content Studio review link. Preview does not save or publish; the signed-in human must review the proposal in Content Studio.",
+            ContentStudioRemoteAuthoringContract.PreviewSummary,
             "proposals-preview",
-            description: "The rendered preview URL expires after five minutes. The review URL opens the proposal in Content Studio and requires the same Orchard user who prepared it to sign in with UseContentStudioRemoteAuthoring. A human must inspect the rendered result before requesting a draft save; this operation itself never writes content.");
+            description: ContentStudioRemoteAuthoringContract.PreviewDescription);
         Configure(routes.MapPost("api/content-studio/authoring/proposals/{id}/save-draft", SaveDraftAsync),
             "ApiSaveContentStudioAuthoringProposalAsDraft",
-            "Save a same-user remote proposal as an unpublished draft only after the editor explicitly requests saving. Requires tenant AllowSaveDraft and current EditContent permission, rechecks the proposal ETag, and never publishes.",
+            ContentStudioRemoteAuthoringContract.SaveDraftSummary,
             "proposals-save-draft",
-            description: "This operation writes an unpublished Orchard draft. Use it only after an explicit human request to save a proposal that has been reviewed in Content Studio. It accepts only the same authenticated user's unexpired remote proposal, rechecks tenant policy, current EditContent permission, schema revision, and baseline ETag, and is idempotent after commit. It never publishes.");
+            description: ContentStudioRemoteAuthoringContract.SaveDraftDescription);
     }
 
     // No endpoint accepts or describes a publish action. Publication remains
