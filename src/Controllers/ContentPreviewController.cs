@@ -3,6 +3,7 @@ using System.Security.Claims;
 using System.Threading.Tasks;
 using System.Text.Json.Nodes;
 using System.Text.Json.Settings;
+using ZenriTra.OrchardCore.ContentStudio.Api.Filters;
 using ZenriTra.OrchardCore.ContentStudio.Api.Models;
 using ZenriTra.OrchardCore.ContentStudio.Api.Services;
 using Microsoft.AspNetCore.Authorization;
@@ -180,7 +181,7 @@ public sealed class ContentPreviewController : ContentStudioApiControllerBase
 
         HttpContext.Features.Set<ContentPreviewFeature>(ContentPreviewFeature.Instance);
         _contentManagerSession.Store(draft.ContentItem!);
-        HttpContext.Items["ContentStudioPreviewBridge"] = true;
+        HttpContext.Items[ContentStudioPreviewBridgeFilter.ContextKey] = true;
 
         if (!string.IsNullOrWhiteSpace(draft.PreviewUrl))
         {
